@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 using Keystone;
 

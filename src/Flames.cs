@@ -1,4 +1,3 @@
-using KSP.UI.Screens;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
