@@ -13,7 +13,7 @@ namespace Example
         public readonly CelestialBody Planet;
         public readonly Camera Eye;
         public readonly Light Sunlight;
-        public readonly List<Renderer> Flames = new List<Renderer>();
+        public readonly List<Renderer> Flames = new List<Renderer>(), Jets = new List<Renderer>();
         private uint parts;
 
         public Flight()
@@ -94,7 +94,7 @@ namespace Example
                 Transform t = Child(part.transform, "RCSthruster", aim * 0.5f);
                 t.forward = aim;
                 rcs.thrusterTransforms.Add(t);
-                Flames.Add(Particles(Child(t, "jet", Vector3.zero)));
+                Jets.Add(Particles(Child(t, "jet", Vector3.zero)));
             }
             rcs.thrustForces = new float[aims.Length];
             return rcs;
@@ -114,10 +114,10 @@ namespace Example
             for (int k = 0; k < rcs.thrustForces.Length; k++) rcs.thrustForces[k] = firing ? rcs.thrusterPower : 0f;
         }
 
-        /// <summary>How many of the game's own flame renderers are hidden.</summary>
-        public int Hidden()
+        /// <summary>How many of these renderers of the game's are hidden.</summary>
+        public static int Hidden(List<Renderer> renderers)
         {
-            return Flames.FindAll(r => r.forceRenderingOff).Count;
+            return renderers.FindAll(r => r.forceRenderingOff).Count;
         }
 
         private Part AddPart(string name, float height)

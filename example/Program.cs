@@ -58,7 +58,8 @@ namespace Example
             Console.WriteLine("-- leaving the flight");
             Material bell = BellOf(engines[3]);
             Game.LeaveFlight();
-            Console.WriteLine("given back: " + flight.Hidden() + " of the game's renderers hidden, bell emissive " +
+            Console.WriteLine("given back: game's flames hidden " + Flight.Hidden(flight.Flames) + ", RCS jets hidden " +
+                              Flight.Hidden(flight.Jets) + ", bell emissive " +
                               bell.GetColor("_EmissiveColor") + ", " + Lamps().Count + " lamps, panel " +
                               (page.Panel == null ? "cleared" : "still set"));
         }
@@ -72,7 +73,7 @@ namespace Example
                 if (l.enabled)
                     Console.WriteLine("  lamp " + l.name + " at " + l.transform.position + ", " + l.intensity.ToString("F2"));
             Console.WriteLine("  bell emissive " + BellOf(vacuum).GetColor("_EmissiveColor") + ", RCS quads " + Quads() +
-                              ", game's renderers hidden " + flight.Hidden());
+                              ", game's flames hidden " + Flight.Hidden(flight.Flames) + ", RCS jets hidden " + Flight.Hidden(flight.Jets));
         }
 
         // Kept apart, so that the renderer's assembly is only touched when it is loaded.
