@@ -105,7 +105,7 @@ namespace Tests
         public void OnlyNozzlesOfOneKindCloseTogetherAndAimedAlikeAreJoined()
         {
             Light(Kerosene(0f), Kerosene(1.2f), Kerosene(20f), Kerosene(21.3f), Kerosene(40f), Kerosene(41.2f), Kerosene(42.4f),
-                  Kerosene(60f), Rocket(61.2f, 200f, "LqdMethane", "Oxidizer"), Kerosene(80f), Kerosene(81.2f), Kerosene(100f),
+                  Kerosene(60f), Rocket(61.2f, 200f, "LqdMethane", "Oxidizer"), Kerosene(80f), Kerosene(80.9f), Kerosene(100f),
                   F.Engine("engine", 4.6f, 200f, .25f, 310f, 285f, new[] { new Vector3(100.4f, 0f, 0f) }, "LiquidFuel", "Oxidizer"));
             Transform turned = F.Vessel.parts[10].GetComponentsInChildren<Transform>(true).First(t => t.name == "thrustTransform");
             turned.forward = new Vector3(Mathf.Sqrt(.117f), -Mathf.Sqrt(.883f), 0f);
@@ -115,7 +115,7 @@ namespace Tests
             foreach (float x in new[] { 40f, 41.2f, 42.4f }) Assert.Equal(Joined(3), At(x).flame, .001f);
             foreach (float x in new[] { 20f, 21.3f, 60f, 80f, 100f, 100.4f })
                 Assert.Equal(Engines.Flame(Fuel.Kerosene, .25f), At(x).flame, .001f);
-            Exhaust aside = Taken.Single(e => e.rim.x > 81f && e.rim.x < 82f);
+            Exhaust aside = Taken.Single(e => e.rim.x > 80.5f && e.rim.x < 82f);
             Assert.Equal(Engines.Flame(Fuel.Kerosene, aside.nozzle), aside.flame, .001f);
             Assert.Equal(Engines.Flame(Fuel.Methane, .25f) * 1f, At(61.2f).flame, .001f);
         }
@@ -123,8 +123,11 @@ namespace Tests
         [Fact]
         public void FlamesCloseTogetherShareALampAWeakOneGivesNoneAndAHighOneNoneOnTheGround()
         {
-            Light(Kerosene(0f, 300f), Kerosene(2f, 300f), Kerosene(20f, .4f),
-                  F.Engine("engine", 40f, 500f, .25f, 310f, 285f, new[] { new Vector3(40f, 0f, 0f) }, "LiquidFuel", "Oxidizer"));
+            ModuleEngines high = F.Engine("engine", 40f, 500f, .25f, 310f, 285f, new[] { new Vector3(40f, 0f, 0f) }, "LiquidFuel", "Oxidizer");
+            Light(Kerosene(0f, 300f), Kerosene(2f, 300f), Kerosene(20f, .4f));
+            Game.Run(.1f);
+            Assert.Equal(new[] { 0, 1 }, Lamps().Keys.OrderBy(k => k));
+            Light(high);
             Game.Run(.1f);
             Dictionary<int, UnityEngine.Light> lamps = Lamps();
             Assert.Equal(new[] { 0, 1, 2 }, lamps.Keys.OrderBy(k => k));
