@@ -43,7 +43,7 @@ public class PartModule : MonoBehaviour
     public bool isEnabled = true;
 }
 
-public enum EngineType { Generic, LiquidFuel, SolidBooster, Turbine, Nuclear }
+public enum EngineType { Generic, Turbine }
 
 public sealed class Propellant
 {

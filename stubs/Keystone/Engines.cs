@@ -12,7 +12,8 @@ namespace Keystone
         // Propellants that keep in the tanks for years, burnt together on contact.
         private static readonly string[] keeps = { "Aerozine50", "UDMH", "MMH", "NTO", "MON3", "IRFNA-III" };
 
-        // Whether engines are to be measured ahead of their first flame.
+        // Whether engines are to be measured ahead of their first flame. Here Mouth measures at once when
+        // asked, so there is nothing to do ahead.
         public static bool MeasureAhead;
 
         // The fuel, from the propellants the engine names. An air-breathing engine, or one whose propellants

@@ -82,17 +82,17 @@ namespace Keystone
         {
             setting.Key = key;
             setting.Label = label;
-            setting.Help = help;
             setting.Advanced = advanced;
             settings.Add(setting);
             return setting;
         }
 
-        // The page in its window: its title, each setting's label and value (the advanced ones marked),
-        // then the panel.
+        // The page in its window: its title and what the mod does, each setting's label and value (the
+        // advanced ones marked), then the panel.
         public void Draw()
         {
             GUILayout.Label(Name + " " + Version, Host.Small);
+            GUILayout.Label(About, Host.Small);
             foreach (Setting s in settings)
                 GUILayout.Label((s.Advanced ? "  (advanced) " : "  ") + s.Label + ": " + s.Shown, Host.Small);
             if (Panel != null) Panel();
@@ -103,7 +103,6 @@ namespace Keystone
     {
         public string Key { get; internal set; }
         public string Label { get; internal set; }
-        public string Help { get; internal set; }
         public bool Advanced { get; internal set; }
 
         // The value as the window shows it.

@@ -14,7 +14,6 @@ namespace UnityEngine
         // a Waterfall mod's.
         private static readonly Shader[] held =
         {
-            new Shader("Standard", "_Color", "_EmissionColor"),
             new Shader("KSP/Emissive/Diffuse", "_Color", "_EmissiveColor"),
             new Shader("KSP/Particles/Additive", "_TintColor"),
             new Shader("Legacy Shaders/Particles/Additive", "_TintColor"),
@@ -97,13 +96,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             pixels = new Color32[width * height];
         }
-
-        public int width { get; private set; }
-        public int height { get; private set; }
 
         public void SetPixels32(Color32[] colours)
         {
@@ -135,7 +129,7 @@ namespace UnityEngine
 
         public void MarkDynamic() { }
 
-        public void RecalculateBounds()
+        private void RecalculateBounds()
         {
             if (spots.Length == 0) { bounds = new Bounds(); return; }
             Vector3 lo = spots[0], hi = spots[0];
