@@ -851,7 +851,7 @@ namespace EngineFlames
             public float Shown;
             public float Seen = -100;
             public float LitAt = -100;
-            public float CutAt = -100;
+            public float CutAt = -200;
             public readonly List<Renderer> Hidden = new List<Renderer>();
         }
 

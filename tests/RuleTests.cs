@@ -82,6 +82,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEngineRunningAsTheFlightLoadsPlaysNoBuildUpButFadesWhenCut()
+        {
+            ModuleEngines e = Kerosene(0f);
+            Light(e);
+            Game.Run(Game.Frame);
+            Assert.Equal((0, 1f), (At(0f).tint, At(0f).running));
+            Flight.Throttle(e, 0f);
+            Game.Run(Game.Frame * 5);
+            Assert.InRange(At(0f).running, .3f, .9f);
+        }
+
+        [Fact]
         public void TheIgniterTakesAndMomentsSwitchesChangeHowAFlameStartsAndStops()
         {
             ModuleEngines e = Kerosene(0f);
