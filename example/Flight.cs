@@ -12,7 +12,6 @@ namespace Example
         public readonly Vessel Vessel;
         public readonly CelestialBody Planet;
         public readonly Camera Eye;
-        public readonly Light Sunlight;
         public readonly List<Renderer> Flames = new List<Renderer>(), Jets = new List<Renderer>();
         private uint parts;
 
@@ -27,9 +26,9 @@ namespace Example
             CelestialBody sunBody = star.AddComponent<CelestialBody>();
             sunBody.position = new Vector3d(1e10, 1e10, 0);
             star.AddComponent<Planetarium>().Sun = sunBody;
-            Sunlight = star.AddComponent<Light>();
-            Sunlight.transform.forward = new Vector3(-1f, -1f, 0f);
-            star.AddComponent<Sun>().sunLight = Sunlight;
+            Light sunlight = star.AddComponent<Light>();
+            sunlight.transform.forward = new Vector3(-1f, -1f, 0f);
+            star.AddComponent<Sun>().sunLight = sunlight;
             GameObject eye = new GameObject("flight camera");
             Eye = eye.AddComponent<Camera>();
             eye.transform.position = new Vector3(30f, 12f, 0f);
@@ -118,6 +117,32 @@ namespace Example
         public static int Hidden(List<Renderer> renderers)
         {
             return renderers.FindAll(r => r.forceRenderingOff).Count;
+        }
+
+        /// <summary>The material of an engine's first bell.</summary>
+        public static Material Bell(ModuleEngines engine)
+        {
+            return engine.GetComponentsInChildren<MeshRenderer>(true)[0].sharedMaterial;
+        }
+
+        /// <summary>The plug-in's lamps that are lit.</summary>
+        public static List<Light> Lamps()
+        {
+            return new List<Light>(Object.FindObjectsOfType<Light>()).FindAll(l => l.enabled && l.name.StartsWith("Engine Flames light "));
+        }
+
+        /// <summary>The colour of each quad of the RCS puffs' mesh that stands somewhere, while it is shown.</summary>
+        public static List<Color32> Puffs()
+        {
+            List<Color32> quads = new List<Color32>();
+            foreach (MeshFilter f in Object.FindObjectsOfType<MeshFilter>())
+            {
+                if (f.name != "Engine Flames RCS puffs") continue;
+                Vector3[] v = f.sharedMesh.vertices;
+                for (int q = 0; q < v.Length; q += 4)
+                    if (v[q].sqrMagnitude + v[q + 1].sqrMagnitude + v[q + 2].sqrMagnitude > 0f) quads.Add(f.sharedMesh.colors32[q]);
+            }
+            return quads;
         }
 
         private Part AddPart(string name, float height)

@@ -56,11 +56,11 @@ namespace Example
             }
 
             Console.WriteLine("-- leaving the flight");
-            Material bell = BellOf(engines[3]);
+            Material bell = Flight.Bell(engines[3]);
             Game.LeaveFlight();
             Console.WriteLine("given back: game's flames hidden " + Flight.Hidden(flight.Flames) + ", RCS jets hidden " +
                               Flight.Hidden(flight.Jets) + ", bell emissive " +
-                              bell.GetColor("_EmissiveColor") + ", " + Lamps().Count + " lamps, panel " +
+                              bell.GetColor("_EmissiveColor") + ", " + Flight.Lamps().Count + " lamps, panel " +
                               (page.Panel == null ? "cleared" : "still set"));
         }
 
@@ -69,10 +69,9 @@ namespace Example
             Console.Write("t " + Time.timeSinceLevelLoad.ToString("F1") + " s, panel: ");
             page.Panel();
             if (withVe) Exhausts();
-            foreach (Light l in Lamps())
-                if (l.enabled)
-                    Console.WriteLine("  lamp " + l.name + " at " + l.transform.position + ", " + l.intensity.ToString("F2"));
-            Console.WriteLine("  bell emissive " + BellOf(vacuum).GetColor("_EmissiveColor") + ", RCS quads " + Quads() +
+            foreach (Light l in Flight.Lamps())
+                Console.WriteLine("  lamp " + l.name + " at " + l.transform.position + ", " + l.intensity.ToString("F2"));
+            Console.WriteLine("  bell emissive " + Flight.Bell(vacuum).GetColor("_EmissiveColor") + ", RCS quads " + Flight.Puffs().Count +
                               ", game's flames hidden " + Flight.Hidden(flight.Flames) + ", RCS jets hidden " + Flight.Hidden(flight.Jets));
         }
 
@@ -83,30 +82,6 @@ namespace Example
             foreach (VolumetricExplosions.Exhaust e in VolumetricExplosions.Sources.Taken)
                 Console.WriteLine("  exhaust tint " + e.tint + ", width " + e.nozzle.ToString("F2") + ", length " +
                                   e.flame.ToString("F2") + ", running " + e.running.ToString("F2") + ", brightness " + e.fire.ToString("F2"));
-        }
-
-        private static List<Light> Lamps()
-        {
-            return new List<Light>(UnityEngine.Object.FindObjectsOfType<Light>()).FindAll(l => l.name.StartsWith("Engine Flames light"));
-        }
-
-        private static Material BellOf(ModuleEngines engine)
-        {
-            return engine.GetComponentsInChildren<MeshRenderer>(true)[0].sharedMaterial;
-        }
-
-        // The quads of the RCS puffs' mesh that stand somewhere.
-        private static int Quads()
-        {
-            int n = 0;
-            foreach (MeshFilter f in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
-            {
-                if (f.name != "Engine Flames RCS puffs") continue;
-                Vector3[] v = f.sharedMesh.vertices;
-                for (int q = 0; q + 3 < v.Length; q += 4)
-                    if (v[q].sqrMagnitude + v[q + 1].sqrMagnitude + v[q + 2].sqrMagnitude > 0f) n++;
-            }
-            return n;
         }
     }
 }

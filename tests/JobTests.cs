@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Example;
 using Keystone;
@@ -23,12 +22,9 @@ namespace Tests
             Assert.Equal(new[] { "least", "uneven", "wavers", "takes", "igniter", "bellheat", "lightby" },
                          Page.Settings.Where(s => s.Advanced).Select(s => s.Key));
             Game.Run(.1f);
-            StringWriter w = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(w);
-            try { Page.Draw(); } finally { Console.SetOut(was); }
-            Assert.Contains("(advanced) How far the jet wavers: 0.050", w.ToString());
-            Assert.EndsWith("No rocket engine here.", w.ToString().Trim());
+            string window = Said(Page.Draw);
+            Assert.Contains("(advanced) How far the jet wavers: 0.050", window);
+            Assert.EndsWith("No rocket engine here.", window);
         }
 
         [Fact]
@@ -207,7 +203,7 @@ namespace Tests
             Flight.Throttle(vacuum, 0f);
             Game.Run(2f);
             Assert.InRange(Emissive(vacuum).r, was.r + .01f, hot.r - .02f);
-            Material bell = Bell(vacuum);
+            Material bell = Flight.Bell(vacuum);
             Game.LeaveFlight();
             Assert.Equal(was, Emissive(bell));
         }
@@ -237,11 +233,11 @@ namespace Tests
             ModuleRCS rcs = F.Rcs("rcs", 10f);
             Flight.Fire(rcs, true);
             Game.Run(.1f);
-            Assert.Equal(8, Puffs().Count(q => q.r > 0));
+            Assert.Equal(8, Flight.Puffs().Count(q => q.r > 0));
             Assert.All(F.Jets, r => Assert.True(r.forceRenderingOff));
             Flight.Fire(rcs, false);
             Game.Run(.3f);
-            Assert.Empty(Puffs());
+            Assert.Empty(Flight.Puffs());
             Set("rcs", false);
             Game.Run(.1f);
             Assert.All(F.Jets, r => Assert.False(r.forceRenderingOff));
@@ -255,7 +251,7 @@ namespace Tests
             Light(vacuum);
             Game.Run(4f);
             Assert.NotEmpty(Lamps());
-            Material bell = Bell(vacuum);
+            Material bell = Flight.Bell(vacuum);
             Assert.NotEqual(was, Emissive(bell));
             Game.LeaveFlight();
             Assert.Empty(Lamps());

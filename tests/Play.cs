@@ -59,39 +59,25 @@ namespace Tests
 
         protected static Exhaust At(float x) { return Sources.Taken.Single(e => Math.Abs(e.rim.x - x) < .2f); }
 
-        protected static string Panel()
+        protected static string Panel() { return Said(Page.Panel); }
+
+        /// <summary>What drawing writes, as the window would show it.</summary>
+        protected static string Said(Action draw)
         {
             StringWriter w = new StringWriter();
             TextWriter was = Console.Out;
             Console.SetOut(w);
-            try { Page.Panel(); } finally { Console.SetOut(was); }
+            try { draw(); } finally { Console.SetOut(was); }
             return w.ToString().Trim();
         }
 
         /// <summary>The lamps lit, by index: 0 and 2 by the flames, 1 and 3 on the ground.</summary>
         protected static Dictionary<int, UnityEngine.Light> Lamps()
         {
-            return UnityEngine.Object.FindObjectsOfType<UnityEngine.Light>()
-                .Where(l => l.enabled && l.name.StartsWith("Engine Flames light "))
-                .ToDictionary(l => int.Parse(l.name.Substring(20)));
+            return Flight.Lamps().ToDictionary(l => int.Parse(l.name.Substring(20)));
         }
 
-        /// <summary>The colour of each quad of the RCS puffs' mesh that stands somewhere, while it is shown.</summary>
-        protected static List<Color32> Puffs()
-        {
-            List<Color32> quads = new List<Color32>();
-            foreach (MeshFilter f in UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name == "Engine Flames RCS puffs"))
-            {
-                Vector3[] v = f.sharedMesh.vertices;
-                for (int q = 0; q < v.Length; q += 4)
-                    if (v[q].sqrMagnitude + v[q + 1].sqrMagnitude + v[q + 2].sqrMagnitude > 0f) quads.Add(f.sharedMesh.colors32[q]);
-            }
-            return quads;
-        }
-
-        protected static Material Bell(ModuleEngines e) { return e.GetComponentsInChildren<MeshRenderer>(true)[0].sharedMaterial; }
-
-        protected static Color Emissive(ModuleEngines e) { return Emissive(Bell(e)); }
+        protected static Color Emissive(ModuleEngines e) { return Emissive(Flight.Bell(e)); }
         protected static Color Emissive(Material bell) { return bell.GetColor("_EmissiveColor"); }
     }
 }

@@ -173,14 +173,14 @@ namespace Tests
             ModuleRCS rcs = F.Rcs("rcs", 10f);
             Flight.Fire(rcs, true);
             Game.Run(Game.Frame);
-            int flash = Puffs().Max(q => q.r);
+            int flash = Flight.Puffs().Max(q => q.r);
             Game.Run(.3f);
-            Assert.True(flash > Puffs().Max(q => q.r) + 10);
+            Assert.True(flash > Flight.Puffs().Max(q => q.r) + 10);
             F.Vessel.directSunlight = false;
             F.Vessel.atmDensity = 0;
             Game.Run(.1f);
-            Assert.Equal(8, Puffs().Count);
-            Assert.All(Puffs(), q => Assert.Equal(0, q.r + q.g + q.b));
+            Assert.Equal(8, Flight.Puffs().Count);
+            Assert.All(Flight.Puffs(), q => Assert.Equal(0, q.r + q.g + q.b));
         }
     }
 }
