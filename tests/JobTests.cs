@@ -192,7 +192,7 @@ namespace Tests
         [Fact]
         public void AVacuumBellGlowsThroughABurnAndCoolsAfter()
         {
-            ModuleEngines vacuum = F.Engine("vacuum", 3f, 60f, .3f, 345f, 80f, new[] { Vector3.zero }, "LqdHydrogen", "Oxidizer");
+            ModuleEngines vacuum = Vacuum();
             ModuleEngines sea = Kerosene(10f);
             Color was = Emissive(vacuum);
             Light(vacuum, sea);
@@ -246,7 +246,7 @@ namespace Tests
         [Fact]
         public void LeavingTheFlightGivesEverythingBackAndUnhooksTheRenderer()
         {
-            ModuleEngines vacuum = F.Engine("vacuum", 3f, 60f, .3f, 345f, 80f, new[] { Vector3.zero }, "LqdHydrogen", "Oxidizer");
+            ModuleEngines vacuum = Vacuum();
             Color was = Emissive(vacuum);
             Light(vacuum);
             Game.Run(4f);

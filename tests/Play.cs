@@ -52,6 +52,12 @@ namespace Tests
 
         protected ModuleEngines Kerosene(float x, float thrust = 200f) { return Rocket(x, thrust, "LiquidFuel", "Oxidizer"); }
 
+        /// <summary>A hydrogen vacuum engine at the origin, its bell of radius .3.</summary>
+        protected ModuleEngines Vacuum()
+        {
+            return F.Engine("vacuum", 3f, 60f, .3f, 345f, 80f, new[] { Vector3.zero }, "LqdHydrogen", "Oxidizer");
+        }
+
         protected static void Light(params ModuleEngines[] engines) { foreach (var e in engines) Flight.Throttle(e, 1f); }
 
         /// <summary>The exhausts the renderer took in the last rebuild, west to east.</summary>

@@ -153,7 +153,7 @@ namespace Tests
         [Fact]
         public void ABellStaysDarkThroughAShortBurnHeatsFasterWithTheSliderAndCools()
         {
-            ModuleEngines vacuum = F.Engine("vacuum", 3f, 60f, .3f, 345f, 80f, new[] { Vector3.zero }, "LqdHydrogen", "Oxidizer");
+            ModuleEngines vacuum = Vacuum();
             Color was = Emissive(vacuum);
             Light(vacuum);
             Game.Run(1f);
