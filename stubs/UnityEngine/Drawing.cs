@@ -129,16 +129,19 @@ namespace UnityEngine
 
         public void MarkDynamic() { }
 
-        private void RecalculateBounds()
+        private void RecalculateBounds() { bounds = Around(spots); }
+
+        // The smallest box along the axes round the points; an empty one round none.
+        internal static Bounds Around(Vector3[] points)
         {
-            if (spots.Length == 0) { bounds = new Bounds(); return; }
-            Vector3 lo = spots[0], hi = spots[0];
-            foreach (Vector3 v in spots)
+            if (points.Length == 0) return new Bounds();
+            Vector3 lo = points[0], hi = points[0];
+            foreach (Vector3 v in points)
             {
                 lo = new Vector3(Mathf.Min(lo.x, v.x), Mathf.Min(lo.y, v.y), Mathf.Min(lo.z, v.z));
                 hi = new Vector3(Mathf.Max(hi.x, v.x), Mathf.Max(hi.y, v.y), Mathf.Max(hi.z, v.z));
             }
-            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+            return new Bounds((lo + hi) * 0.5f, hi - lo);
         }
     }
 
@@ -180,16 +183,14 @@ namespace UnityEngine
                 MeshFilter f = GetComponent<MeshFilter>();
                 if (f == null || f.sharedMesh == null) return base.bounds;
                 Bounds local = f.sharedMesh.bounds;
-                Vector3 lo = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), hi = lo * -1f;
+                Vector3[] corners = new Vector3[8];
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 corner = local.center + new Vector3((i & 1) == 0 ? -local.extents.x : local.extents.x,
                         (i & 2) == 0 ? -local.extents.y : local.extents.y, (i & 4) == 0 ? -local.extents.z : local.extents.z);
-                    Vector3 w = transform.position + transform.rotation * corner;
-                    lo = new Vector3(Mathf.Min(lo.x, w.x), Mathf.Min(lo.y, w.y), Mathf.Min(lo.z, w.z));
-                    hi = new Vector3(Mathf.Max(hi.x, w.x), Mathf.Max(hi.y, w.y), Mathf.Max(hi.z, w.z));
+                    corners[i] = transform.position + transform.rotation * corner;
                 }
-                return new Bounds((lo + hi) * 0.5f, hi - lo);
+                return Mesh.Around(corners);
             }
         }
     }
