@@ -13,7 +13,7 @@ namespace EngineFlames
         /// <summary>
         /// Each of these is 0 until asked, then 1 for yes and -1 for no.
         /// </summary>
-        private static int knows, jets;
+        private static int fuels, jets;
         private static float jetsAsked;
         private static int plasma;
 
@@ -41,9 +41,9 @@ namespace EngineFlames
         {
             get
             {
-                if (knows == 0)
-                    try { knows = Level() >= 2 ? 1 : -1; } catch (Exception) { knows = -1; }
-                return knows > 0;
+                if (fuels == 0)
+                    try { fuels = Level() >= 2 ? 1 : -1; } catch (Exception) { fuels = -1; }
+                return fuels > 0;
             }
         }
 
@@ -137,10 +137,10 @@ namespace EngineFlames
         private static bool ForVacuum(ModuleEngines e)
         {
             if (e == null || e.atmosphereCurve == null || e.engineType == EngineType.Turbine) return false;
-            float sea = e.atmosphereCurve.Evaluate(0f), space = e.atmosphereCurve.Evaluate(1f);
+            float vacuum = e.atmosphereCurve.Evaluate(0f), sea = e.atmosphereCurve.Evaluate(1f);
             // The curve is read at 0 and 1. It counts when the value at 0 is over 1 and more than
             // 1.33 times the value at 1: 345 and 80 gives 4.3 and counts, 300 and 280 does not.
-            return sea > 1f && space > 0f && sea / space > 1.33f;
+            return vacuum > 1f && sea > 0f && vacuum / sea > 1.33f;
         }
 
         /// <summary>Warms towards the bell's own glow while it burns and cools once the fire is gone. The bell's
