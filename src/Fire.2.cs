@@ -329,7 +329,7 @@ namespace EngineFlames
         /// the modules. The mesh is built in front of the cameras that actually draw.</summary>
         private void LateUpdate()
         {
-            bool wanted = Fire.On != null && (bool)Fire.On && Fire.Rcs != null && (bool)Fire.Rcs && Fire.FlightReady
+            bool wanted = Fire.On != null && Fire.On && Fire.Rcs != null && Fire.Rcs && Fire.FlightReady
                 && Sun.Instance != null && Sun.Instance.sunLight != null;
             // Dropping every entry here means the next time it is wanted, Find takes the parts
             // again and hides their effects anew.
@@ -437,7 +437,7 @@ namespace EngineFlames
                 float towards = Vector3.Dot(-fromIt, toEye);
                 // towards is 1 when sunlight heads straight at the eye, giving 0.6/0.125 + 0.2 =
                 // 5.0. At -1 it gives about 0.38, some 13 times dimmer.
-                float seen = 0.6f / Mathf.Pow(1.25f - 1f * towards, 1.5f) + 0.2f; // forward scatter onto the eye
+                float seen = 0.6f / Mathf.Pow(1.25f - towards, 1.5f) + 0.2f; // forward scatter onto the eye
                 // In air the direction matters less: at full air the factor is 0.6 + 0.4 * seen.
                 Color glow = jet.Lit ? star * (0.4f * jet.Strength * Mathf.Lerp(seen, 0.6f + 0.4f * seen, jet.Air)) : Color.black;
                 if (a.Burns) glow += new Color(1f, 0.5f, 0.35f) * (0.08f * jet.Shown);
@@ -525,7 +525,7 @@ namespace EngineFlames
                     // Power 1 gives a 2 m jet. The 0.2 floor keeps tiny thrusters at about 0.89 m
                     // or more.
                     a.Long = 2f * Mathf.Sqrt(Mathf.Max(0.2f, rcs.thrusterPower));
-                    if ((bool)Fire.Hide)
+                    if (Fire.Hide)
                     {
                         // Only particle renderers and Waterfall effects that are drawing now.
                         foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true))
@@ -600,18 +600,18 @@ namespace EngineFlames
                 {
                     float s = (d + 0.5f) / size, y = ((r + 0.5f) / size - 0.5f) * 2f;
                     float core = 0.03f + 0.29f * s;
-                    float cone = 1f - UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(0.35f, 1f, s));
-                    float sect = 1f - UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(0.75f, 1f, UnityEngine.Mathf.Abs(y)));
+                    float cone = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1f, s));
+                    float sect = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.75f, 1f, Mathf.Abs(y)));
                     // The core narrows to 0.03 at the nozzle, where the peak is 1, and widens to
                     // 0.32 at the end, where the peak is about 0.09, before the fade.
-                    float f = UnityEngine.Mathf.Clamp01(0.03f / core * UnityEngine.Mathf.Exp(-0.5f * y * y / (core * core)) * cone * sect);
-                    byte px = (byte)(UnityEngine.Mathf.Pow(f, 1f / 2.2f) * 255f);
+                    float f = Mathf.Clamp01(0.03f / core * Mathf.Exp(-0.5f * y * y / (core * core)) * cone * sect);
+                    byte px = (byte)(Mathf.Pow(f, 1f / 2.2f) * 255f);
                     // Row d runs along the jet from the nozzle (v = 0) to its end. Each row is 256
                     // wide, the right 128 holding the glow.
                     colours[r + d * size * 2] = new Color32(px, px, px, 255);
-                    float u = ((r + 0.5f) / size - 0.5f) * 2f, v = ((d + 0.5f) / size - 0.5f) * 2f, rad = UnityEngine.Mathf.Sqrt(u * u + v * v);
-                    byte st = (byte)(UnityEngine.Mathf.Pow(UnityEngine.Mathf.Clamp01(0.03f / (0.03f + rad) * UnityEngine.Mathf.Exp(-2f * rad * rad)
-                        * (1f - UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(0.6f, 1f, rad)))), 1f / 2.2f) * 255f);
+                    float u = ((r + 0.5f) / size - 0.5f) * 2f, v = ((d + 0.5f) / size - 0.5f) * 2f, rad = Mathf.Sqrt(u * u + v * v);
+                    byte st = (byte)(Mathf.Pow(Mathf.Clamp01(0.03f / (0.03f + rad) * Mathf.Exp(-2f * rad * rad)
+                        * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1f, rad)))), 1f / 2.2f) * 255f);
                     colours[size + r + d * size * 2] = new Color32(st, st, st, 255);
                 }
             }

@@ -708,8 +708,8 @@ namespace EngineFlames
         /// <summary>Puts all the lamps out.</summary>
         private void Dark()
         {
-            // Four is lamps.Length: two lamps for each of Lights.Most groups.
-            for (int k = 0; k < 4; k++) { Lights.Off(k); }
+            // Two lamps for each of Lights.Most groups.
+            for (int k = 0; k < 2 * Lights.Most; k++) { Lights.Off(k); }
         }
 
         /// <summary>How much a flame's light stands out: more in the dark or under cloud shadow, less in daylight.</summary>
@@ -736,7 +736,7 @@ namespace EngineFlames
         {
             /// <summary>How many flame groups get lamps.</summary>
             public const int Most = 2;
-            private static readonly Light[] lamps = new Light[4];
+            private static readonly Light[] lamps = new Light[2 * Most];
             private static bool looked;
             private static bool others;
 
