@@ -10,8 +10,8 @@ namespace EngineFlames
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public sealed class Flames : MonoBehaviour
     {
-        // Per-name overrides for a named fuel; the shape, the lift the
-        // Keystone measured and its discount are still taken from the fuel.
+        // How one fuel's flame is drawn; the flame's length for a nozzle is still
+        // taken from the fuel, through Keystone.
         private sealed class Kind
         {
             public Keystone.Fuel Fuel;
@@ -22,25 +22,25 @@ namespace EngineFlames
             public float Wide = 1f;
             public Color Light = new Color(1f, .78f, .5f);
             public float Shines = 1f;
-            // What this kind of flame lifted, when the fuel does not decide it.
-            public float Was = 1f;
+            // How bright this kind of flame is drawn where VE cannot take fuels.
+            public float BrightWithoutFuels = 1f;
         }
 
         private static readonly Kind[] Kinds =
         {
             new Kind { Fuel = Keystone.Fuel.Kerosene, Name = "kerosene and oxygen", Tint = 0 },
             new Kind { Fuel = Keystone.Fuel.Hydrogen, Name = "hydrogen and oxygen", Tint = 4,
-                       Was = 0.38f, Long = 1.1f, Light = new Color(.72f, .80f, 1f), Shines = .25f },
+                       BrightWithoutFuels = 0.38f, Long = 1.1f, Light = new Color(.72f, .80f, 1f), Shines = .25f },
             new Kind { Fuel = Keystone.Fuel.Methane,  Name = "methane and oxygen", Tint = 5,
-                       Was = 0.60f, Light = new Color(.78f, .74f, 1f), Shines = .5f },
+                       BrightWithoutFuels = 0.60f, Light = new Color(.78f, .74f, 1f), Shines = .5f },
             new Kind { Fuel = Keystone.Fuel.Clean,    Name = "fuels that keep", Tint = 6,
-                       Was = 0.45f, Long = .9f, Light = new Color(1f, .82f, .70f), Shines = .45f },
-            new Kind { Fuel = Keystone.Fuel.Solid,    Name = "solid fuel", Tint = 1, Was = 1.7f,
+                       BrightWithoutFuels = 0.45f, Long = .9f, Light = new Color(1f, .82f, .70f), Shines = .45f },
+            new Kind { Fuel = Keystone.Fuel.Solid,    Name = "solid fuel", Tint = 1, BrightWithoutFuels = 1.7f,
                        Wide = 1.1f, Light = new Color(1f, .88f, .70f), Shines = 1.6f },
-            new Kind { Fuel = Keystone.Fuel.Mono,     Name = "monopropellant", Tint = 2, Was = 0.14f,
+            new Kind { Fuel = Keystone.Fuel.Mono,     Name = "monopropellant", Tint = 2, BrightWithoutFuels = 0.14f,
                        Long = .7f, Light = new Color(.90f, .90f, 1f), Shines = .08f },
             new Kind { Fuel = Keystone.Fuel.Heated,   Name = "fuel heated by a reactor", Tint = 7,
-                       Was = 0.3f,
+                       BrightWithoutFuels = 0.3f,
                        Light = new Color(1f, .55f, .45f), Shines = .3f },
         };
 
@@ -48,7 +48,7 @@ namespace EngineFlames
         private static readonly Kind Afterburner = new Kind
         {
             Fuel = Keystone.Fuel.Unknown, Name = "a jet's afterburner", Tint = 9,
-            Was = 0.5f, Long = 1f, Light = new Color(1f, .72f, .48f), Shines = .4f
+            BrightWithoutFuels = 0.5f, Long = 1f, Light = new Color(1f, .72f, .48f), Shines = .4f
         };
 
         private readonly List<Plume> plumes = new List<Plume>();
@@ -433,12 +433,12 @@ namespace EngineFlames
                 return running;
             }
             // A flame that has stopped: it fades out over a moment, a solid one longer and unevenly.
-            float so = now - p.CutAt;
+            float sinceCut = now - p.CutAt;
             float fade = (solid ? 1.5f : jet ? 0.2f : 0.35f) * Fire.Of(Fire.Takes, 1f);
             // A flame relit since its cut, or never cut at all, has CutAt before LitAt and shows
             // nothing here.
-            if (p.CutAt < p.LitAt || so > fade || p.CutFrom <= .02f) { return 0; }
-            float left = 1f - so / fade;
+            if (p.CutAt < p.LitAt || sinceCut > fade || p.CutFrom <= .02f) { return 0; }
+            float left = 1f - sinceCut / fade;
             if (solid)
             {
                 // A solid flame fades by the square of what is left, times noise between .55 and
@@ -591,7 +591,7 @@ namespace EngineFlames
                 // The floor keeps a throttled-down flame visible: with least .3 and running .25,
                 // the length is .3 + .7 × .5, that is .65 of full.
                 p.Length = flame * kind.Long * longer * (least + (1f - least) * Mathf.Sqrt(running));
-                float bright = (Feed.KnowsFuels ? kind.Bright : kind.Was) * glow * (.3f + .7f * running) * flash;
+                float bright = (Feed.KnowsFuels ? kind.Bright : kind.BrightWithoutFuels) * glow * (.3f + .7f * running) * flash;
                 if (Feed.Flame(p.Id, at, aim, vessel.srf_velocity, width, p.Length, running, tint >= 0 ? tint : kind.Tint, bright, vessel.transform))
                 {
                     burning++;
