@@ -188,7 +188,7 @@ namespace EngineFlames
         // A line in the log.
         public static void Log(string text)
         {
-            Keystone.Kit.Log("Engine Flames", text);
+            Kit.Log("Engine Flames", text);
         }
 
         // Why it is not on, or "".
