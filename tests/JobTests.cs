@@ -116,7 +116,7 @@ namespace Tests
             Assert.Equal(1f, At(0f).running, 3);
             Flight.Throttle(e, 0f);
             Game.Run(Game.Frame * 9);
-            float so = Game.Frame * 8, left = 1f - so / .35f;
+            float sinceCut = Game.Frame * 8, left = 1f - sinceCut / .35f;
             Assert.Equal(left * left * left, At(0f).running, .005f);
             Game.Run(.3f);
             Assert.Empty(Taken);
